@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using Obtanix.ServiceToolApi.Commands;
+
+namespace Obtanix.ServiceToolApi {
+    /// <summary>
+    /// Tool-side listener. It serves one client at a time and recreates the pipe after each client
+    /// disconnects.
+    /// </summary>
+    public class ServiceToolApiService : IDisposable {
+        /// <summary>
+        /// Clients send this value in Initialize; both sides are built from the same constant.
+        /// </summary>
+        public const int CurrentApiVersion = 1;
+
+        private CommandFactory _commandFactory = new CommandFactory();
+        private Thread _serviceThread;
+
+        private NamedPipeServerStream _serverStream;
+
+        private readonly SynchronizationContext _synchronizationContext;
+        private readonly string _pipeName;
+        private StreamReader _streamReader;
+        private StreamWriter _streamWriter;
+
+        public event Action<CommandBase> CommandReceived;
+
+        public ServiceToolApiService( string serviceToolApplicationName, SynchronizationContext synchronizationContext ) {
+            // Uses this process's id so each running instance has its own pipe, matching the name
+            // the client builds.
+            _pipeName               = string.Format( "{0}-{1}", serviceToolApplicationName, Process.GetCurrentProcess().Id );
+            _synchronizationContext = synchronizationContext;
+        }
+
+        public void Dispose() {
+            // Clear the thread field first so Run stops looping instead of opening a new pipe
+            // after the streams are closed.
+            _serviceThread = null;
+            DisconnectAndDisposeStreams();
+        }
+       
+        public void Start() {
+            _serviceThread = new Thread( Run );
+
+            _serviceThread.Name = "NamedPipeService Run";
+            _serviceThread.IsBackground = true;
+            _serviceThread.Start();
+        }
+
+        /// <summary>
+        /// Fire-and-forget: a reply is silently dropped when no client is connected, and send
+        /// errors are only traced.
+        /// </summary>
+        public async void Reply( CommandBase command ) {
+            if ( _serverStream != null && _serverStream.IsConnected ) {
+                try {
+                    await command.SendAsync( _streamWriter );
+                } catch ( Exception ex ) {
+                    Trace.WriteLine( string.Format( "Error in {0} named pipe: {1}", "ServiceToolApi", ex ) );
+                }
+            }
+        }
+
+        private async void Run( ) {
+            while ( _serviceThread != null ) {
+                try {
+                    // create new pipe for new ServiceToolApiClients to connect to
+                    _serverStream = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    await _serverStream.WaitForConnectionAsync();
+                    _streamReader = new StreamReader( _serverStream, Encoding.UTF8 );
+                    _streamWriter = new StreamWriter( _serverStream, Encoding.UTF8 );
+
+                    // loop and read/write from pipe
+                    string json;
+
+                    while ( _serverStream != null && _serverStream.IsConnected ) {
+                        json = await _streamReader.ReadLineAsync();
+
+                        if ( json != null ) {
+                            CommandBase command = _commandFactory.CreateCommand( json );
+
+                            // Requires a non-null context; commands are always raised on that
+                            // context's thread.
+                            _synchronizationContext.Post( delegate {
+                                CommandReceived?.Invoke( command );
+                            }, null );
+                        }
+                    }
+                } catch ( Exception ex ) {
+                    Trace.WriteLine( string.Format( "Error in {0} named pipe: {1}", "ServiceToolApi", ex ) );
+                } finally {
+                    // Always tear down before the next pass so the pipe name is free for the new
+                    // server stream.
+                    DisconnectAndDisposeStreams();
+                }
+            }
+        }
+       
+        private void DisconnectAndDisposeStreams() {
+            try {
+                if ( _serverStream != null ) {
+                    if ( _serverStream.IsConnected )
+                        _serverStream.Disconnect();
+
+                    _serverStream.Dispose();
+                    _serverStream = null;
+                }
+
+                _streamReader?.Dispose();
+                _streamReader = null;
+                _streamWriter?.Dispose();
+                _streamWriter = null;
+            } catch {
+            }
+        }
+    }
+}
