@@ -35,8 +35,7 @@ namespace Obtanix.Settings
 
         /// <summary>
         /// Rows with fewer fields are rejected before indexing. The Initial, Low and High columns
-        /// are read without a length check, and an index error there is recorded as a parsing error
-        /// by the catch block.
+        /// are optional: a row that lacks them reads them as empty.
         /// </summary>
         private const int MinimumSettingsProperties = 6;
 
@@ -133,6 +132,8 @@ namespace Obtanix.Settings
                             continue;
                         }
 
+                        Array.Resize(ref currentLine, Math.Max(currentLine.Length, ExpectedSettingsHeaderStrings.Length));
+                        string[] settingLine = currentLine;
                         try
                         {
                             IDataTypeDescriptor dataType = GetDataType(currentLine[DataTypeIndex], currentLine[ValueIndex]);
@@ -230,9 +231,12 @@ namespace Obtanix.Settings
                                 "Invalid line in file at line number {0} : {1}",
                                 reader.CurrentFileLine,
                                 ex.Message));
-                            // Advancing here keeps a bad row from being parsed again forever. For
-                            // arrays it may skip a row the inner loops had already read.
-                            currentLine =  reader.GetDelimitedStrings();
+                            // Advancing here keeps a bad row from being parsed again forever. When
+                            // the array loops have already read on, the current line is not skipped.
+                            if (currentLine == settingLine)
+                            {
+                                currentLine =  reader.GetDelimitedStrings();
+                            }
 
                         }
                     }
@@ -304,9 +308,9 @@ namespace Obtanix.Settings
         {
             var stringsToConcatinate = new List<string>(3);
 
-            // Unlike block and field, the category is not checked for null or empty, so an empty
-            // category is still added.
-            if (!categoryName.Equals(tcFileNullValue))
+            // Like block and field, an empty or "(null)" category is left out.
+            if (!string.IsNullOrEmpty(categoryName) &&
+                !categoryName.Equals(tcFileNullValue))
             {
                 stringsToConcatinate.Add(categoryName);
             }

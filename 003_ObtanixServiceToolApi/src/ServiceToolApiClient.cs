@@ -198,9 +198,9 @@ namespace Obtanix.ServiceToolApi {
         }
 
         private void Disconnect() {
-            // Drain before closing so bytes already written reach the tool.
+            // On Windows, drain before closing so bytes already written reach the tool.
             if ( _clientStream != null && _clientStream.IsConnected ) {
-                _clientStream?.WaitForPipeDrain();
+                if ( OperatingSystem.IsWindows() ) _clientStream?.WaitForPipeDrain();
                 _clientStream?.Close();
             }
 
@@ -270,10 +270,10 @@ namespace Obtanix.ServiceToolApi {
                         try {
                             json = await _streamReader.ReadLineAsync();
 
-                            // A null line means end of stream; the loop then exits once
-                            // IsConnected turns false.
+                            // A null line means end of stream; the loop ends, and Disconnect
+                            // raises Closed.
                             if ( json == null )
-                                continue;
+                                break;
 
                             CommandBase command = _commandFactory.CreateCommand( json );
 

@@ -89,9 +89,11 @@ namespace Obtanix.ServiceToolApi {
                 // create process
                 Process process = Process.Start( _serverApplicationPath );
 
-                // WaitForInputIdle and the window-title wait below each get the full
+                // On Windows, WaitForInputIdle and the window-title wait below each get the full
                 // processStartTimeout, so the total start wait can be up to twice that value.
-                if ( !process.WaitForInputIdle( processStartTimeout ) )
+                // Elsewhere there is no main window, and the client's connection timeout waits
+                // for the pipe.
+                if ( OperatingSystem.IsWindows() && !process.WaitForInputIdle( processStartTimeout ) )
                     throw new Exception( "Timed out waiting for " + _serverApplicationName + " to start." );
 
                 // wait for main window to appear
@@ -100,7 +102,7 @@ namespace Obtanix.ServiceToolApi {
 
                 // The pipe is only tried once the main window has a title; Refresh is needed
                 // because MainWindowTitle is cached.
-                while ( string.IsNullOrEmpty( process.MainWindowTitle ) ) {
+                while ( OperatingSystem.IsWindows() && string.IsNullOrEmpty( process.MainWindowTitle ) ) {
                     if ( timeoutTime < DateTime.Now )
                         throw new Exception( "Timed out waiting for " + _serverApplicationName + " to start." );
 

@@ -68,8 +68,9 @@ namespace Obtanix.ServiceToolApi {
         private async void Run( ) {
             while ( _serviceThread != null ) {
                 try {
-                    // create new pipe for new ServiceToolApiClients to connect to
-                    _serverStream = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    // create new pipe for new ServiceToolApiClients to connect to; byte mode, since
+                    // each command is one JSON line
+                    _serverStream = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     await _serverStream.WaitForConnectionAsync();
                     _streamReader = new StreamReader( _serverStream, Encoding.UTF8 );
                     _streamWriter = new StreamWriter( _serverStream, Encoding.UTF8 );
@@ -79,6 +80,9 @@ namespace Obtanix.ServiceToolApi {
 
                     while ( _serverStream != null && _serverStream.IsConnected ) {
                         json = await _streamReader.ReadLineAsync();
+
+                        // A null line means the client has gone; end its connection.
+                        if ( json == null ) break;
 
                         if ( json != null ) {
                             CommandBase command = _commandFactory.CreateCommand( json );

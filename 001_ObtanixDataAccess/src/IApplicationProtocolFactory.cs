@@ -1,0 +1,7 @@
+namespace Obtanix.DataAccess
+{
+    public interface IApplicationProtocolFactory
+    {
+        IUpdateGroup CreateUpdateGroup(ISession session, int priority, string name);
+    }
+}

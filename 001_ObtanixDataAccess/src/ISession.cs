@@ -1,0 +1,10 @@
+namespace Obtanix.DataAccess
+{
+    /// <summary>
+    /// A session with a device.
+    /// </summary>
+    public interface ISession
+    {
+        bool IsConnected { get; }
+    }
+}
