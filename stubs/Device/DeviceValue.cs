@@ -1,5 +1,6 @@
 // Stands in for the device: a parameter's value on it. A read takes the device's current value
-// (none when the device has no value for the name) and raises ValueUpdated.
+// (none when the device has no value for the name) and raises ValueUpdated. A derived value (a bit
+// field) is not read itself: the device derives it, so it is always the current one.
 using System;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
@@ -10,6 +11,7 @@ namespace DeviceStandIn
     public class DeviceValue : IBasicParameter, IArrayParameter, IStructureParameterValueCache
     {
         private readonly Device _device;
+        private TextValue _readValue;
 
         public DeviceValue(Device device, ParameterDescriptor descriptor)
         {
@@ -21,7 +23,7 @@ namespace DeviceStandIn
 
         public ParameterName Name => Descriptor.Name;
         public ParameterDescriptor Descriptor { get; }
-        public TextValue TextValue { get; private set; }
+        public TextValue TextValue => IsDerived ? CurrentValue : _readValue;
         public bool IsValued => TextValue != null;
         public bool IsDerived => Descriptor.IsBitField;
 
@@ -35,10 +37,11 @@ namespace DeviceStandIn
             _device.Read(this);
         }
 
+        private TextValue CurrentValue => _device.Values.TryGetValue(Name, out TextValue value) ? value : null;
+
         internal void Answer()
         {
-            _device.Values.TryGetValue(Name, out TextValue value);
-            TextValue = value;
+            _readValue = CurrentValue;
             ValueUpdated?.Invoke(this);
         }
     }
