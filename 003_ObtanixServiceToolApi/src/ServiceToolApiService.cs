@@ -66,11 +66,12 @@ namespace Obtanix.ServiceToolApi {
         }
 
         private async void Run( ) {
+            NamedPipeServerStream nextStream = null;
             while ( _serviceThread != null ) {
                 try {
                     // create new pipe for new ServiceToolApiClients to connect to; byte mode, since
                     // each command is one JSON line
-                    _serverStream = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    _serverStream = nextStream ?? CreateServerStream();
                     await _serverStream.WaitForConnectionAsync();
                     _streamReader = new StreamReader( _serverStream, Encoding.UTF8 );
                     _streamWriter = new StreamWriter( _serverStream, Encoding.UTF8 );
@@ -97,13 +98,19 @@ namespace Obtanix.ServiceToolApi {
                 } catch ( Exception ex ) {
                     Trace.WriteLine( string.Format( "Error in {0} named pipe: {1}", "ServiceToolApi", ex ) );
                 } finally {
-                    // Always tear down before the next pass so the pipe name is free for the new
-                    // server stream.
+                    // The next server stream is made before this one is torn down: off Windows, a
+                    // client that connects in between waits on the listening socket, which closes
+                    // with the last stream of its name.
+                    nextStream = _serviceThread != null ? CreateServerStream() : null;
                     DisconnectAndDisposeStreams();
                 }
             }
         }
        
+        private NamedPipeServerStream CreateServerStream() {
+            return new NamedPipeServerStream( _pipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous );
+        }
+
         private void DisconnectAndDisposeStreams() {
             try {
                 if ( _serverStream != null ) {
