@@ -1,6 +1,5 @@
 using System;
 using Obtanix.DataAccess;
-using Obtanix.Sid.Descriptors;
 
 namespace Obtanix.Settings
 {

@@ -150,6 +150,7 @@ namespace Obtanix.Settings
 
             public BitFieldSetting(ParameterDescriptor descriptor, SettingsFile file)
             {
+                // Throws when the base setting is not in the file yet.
                 file.GetBaseSetting(descriptor);
                 Descriptor = descriptor;
                 _file = file;

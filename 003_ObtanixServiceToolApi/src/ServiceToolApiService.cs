@@ -105,6 +105,8 @@ namespace Obtanix.ServiceToolApi {
                     DisconnectAndDisposeStreams();
                 }
             }
+
+            nextStream?.Dispose();
         }
        
         private NamedPipeServerStream CreateServerStream() {
