@@ -105,18 +105,26 @@ namespace Tests
         }
 
         [Fact]
-        public void AbortStopsALookupTableRead()
+        public void AbortStopsBasicStructureAndLookupTableReads()
         {
-            _parameters.Clear();
-            _structures.Clear();
             _arrays.Clear();
             _device.HoldsReads = true;
-            SettingsSaver saver = Saver();
+            void SaveOnceThenAbort()
+            {
+                SettingsSaver saver = Saver();
+                Assert.True(saver.SaveNextSetting((succeeded, name) => _saved.Add(name.ToString(), succeeded)));
+                saver.Abort();
+                _device.AnswerHeldReads();
+            }
 
-            Assert.True(saver.SaveNextSetting((succeeded, name) => _saved.Add(name.ToString(), succeeded)));
-            saver.Abort();
-            _device.AnswerHeldReads();
+            // The first save holds the basic and structure reads; with neither, the lookup table read.
+            SaveOnceThenAbort();
+            Assert.Empty(_saved);
+            Assert.Empty(_file.Settings);
 
+            _parameters.Clear();
+            _structures.Clear();
+            SaveOnceThenAbort();
             Assert.Empty(_saved);
             Assert.False(_file.SettingExists("Pump.Table.Output"));
         }

@@ -8,7 +8,7 @@ namespace DeviceStandIn
 {
     public class Device : ISession, IApplicationProtocolFactory
     {
-        private readonly List<DeviceValue> _heldReads = new List<DeviceValue>();
+        private readonly List<(DeviceValue Value, DeviceUpdateGroup Group)> _heldReads = new List<(DeviceValue, DeviceUpdateGroup)>();
 
         public IDictionary<ParameterName, TextValue> Values { get; } = new Dictionary<ParameterName, TextValue>();
 
@@ -21,16 +21,21 @@ namespace DeviceStandIn
 
         public IUpdateGroup CreateUpdateGroup(ISession session, int priority, string name)
         {
-            return new DeviceUpdateGroup(priority);
+            return new DeviceUpdateGroup(this, priority);
         }
+
+        /// <summary>
+        /// The update group whose UpdateParameters is running, if any: it started the reads made now.
+        /// </summary>
+        internal DeviceUpdateGroup ReadingGroup { get; set; }
 
         public void AnswerHeldReads()
         {
-            DeviceValue[] reads = _heldReads.ToArray();
+            var reads = _heldReads.ToArray();
             _heldReads.Clear();
-            foreach (DeviceValue read in reads)
+            foreach (var read in reads)
             {
-                read.Answer();
+                read.Value.Answer();
             }
         }
 
@@ -38,12 +43,17 @@ namespace DeviceStandIn
         {
             if (HoldsReads)
             {
-                _heldReads.Add(value);
+                _heldReads.Add((value, ReadingGroup));
             }
             else
             {
                 value.Answer();
             }
+        }
+
+        internal void DropHeldReads(DeviceUpdateGroup group)
+        {
+            _heldReads.RemoveAll(read => read.Group == group);
         }
     }
 }

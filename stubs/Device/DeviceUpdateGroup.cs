@@ -1,4 +1,5 @@
-// Stands in for the device: an update group reads each value added to it.
+// Stands in for the device: an update group reads each value added to it. Clearing it drops the
+// reads it started that the device holds unanswered.
 using System.Collections.Generic;
 using Obtanix.DataAccess;
 
@@ -7,10 +8,12 @@ namespace DeviceStandIn
     public class DeviceUpdateGroup : IUpdateGroup
     {
         private readonly List<IUpdateValue> _values = new List<IUpdateValue>();
+        private readonly Device _device;
         private readonly int _priority;
 
-        public DeviceUpdateGroup(int priority)
+        public DeviceUpdateGroup(Device device, int priority)
         {
+            _device = device;
             _priority = priority;
         }
 
@@ -22,13 +25,22 @@ namespace DeviceStandIn
         public void Clear()
         {
             _values.Clear();
+            _device.DropHeldReads(this);
         }
 
         public void UpdateParameters()
         {
-            foreach (IUpdateValue value in _values.ToArray())
+            _device.ReadingGroup = this;
+            try
             {
-                value.UpdateValue(_priority);
+                foreach (IUpdateValue value in _values.ToArray())
+                {
+                    value.UpdateValue(_priority);
+                }
+            }
+            finally
+            {
+                _device.ReadingGroup = null;
             }
         }
     }
