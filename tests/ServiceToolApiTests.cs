@@ -119,6 +119,27 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ARequestThatIsNeverAnsweredReturnsAfterItsTimeout()
+        {
+            using ServiceToolApiService service = new ServiceToolApiService("ApiTestSilent", new SynchronizationContext());
+            service.Start();
+            using ServiceToolApiClient client = Connect("ApiTestSilent");
+
+            Assert.False(await client.InitializeAsync().WaitAsync(Wait));
+        }
+
+        [Fact]
+        public async Task CreateClientExistingAsyncFreesThePipeOfAToolItDoesNotReturn()
+        {
+            using ServiceToolApiService service = StartService("ApiTestExisting");
+            var factory = new ServiceToolApiClientFactory("ApiTestExisting", Process.GetCurrentProcess().ProcessName, null);
+
+            Assert.Null(await factory.CreateClientExistingAsync("127.0.0.2", 200, null, null).WaitAsync(Wait));
+            using ServiceToolApiClient client = await factory.CreateClientExistingAsync("127.0.0.1", 200, null, null).WaitAsync(Wait);
+            Assert.NotNull(client);
+        }
+
+        [Fact]
         public async Task CreateClientNewAsyncAsksToInstallAMissingTool()
         {
             var factory = new ServiceToolApiClientFactory("ServiceTool", "ServiceTool", "/no/such/ServiceTool");

@@ -11,7 +11,7 @@ namespace Obtanix.ServiceToolApi {
     /// <summary>
     /// Client end of the named pipe to one running service tool process. Only one request is in
     /// flight at a time: each public call stores it in _currentRequest and polls until the reply
-    /// clears it.
+    /// clears it or the request times out.
     /// </summary>
     public class ServiceToolApiClient : IDisposable {
         /// <summary>
@@ -216,13 +216,13 @@ namespace Obtanix.ServiceToolApi {
         }
 
         /// <summary>
-        /// Completes only when CommandFinished clears _currentRequest. If no reply ever arrives,
-        /// this waits forever; the command's own timeout is not checked here.
+        /// Completes when CommandFinished clears _currentRequest, or when the command times out
+        /// with no reply; the caller then returns what the command holds.
         /// </summary>
         private async Task SendCommand( CommandBase command ) {
             await command.SendAsync( _streamWriter );
 
-            while ( !ReplyRecieved )
+            while ( !ReplyRecieved && !command.IsTimedout )
                 await Task.Delay( 100 );
         }
 

@@ -43,7 +43,8 @@ namespace Obtanix.ServiceToolApi {
             try {
                 ServiceToolApiClient serviceToolClient = null;
                 // Tries every process with the configured name in turn and returns the first one
-                // that is already connected to the given address.
+                // that is already connected to the given address. A client that is not returned is
+                // disposed, so it does not keep that tool's only pipe.
                 List<Process> processes = new List<Process>( Process.GetProcessesByName( _serverProcessName ) );
 
                 foreach ( Process process in processes ) {
@@ -53,6 +54,7 @@ namespace Obtanix.ServiceToolApi {
                         {
                             return serviceToolClient;
                         }
+                    serviceToolClient?.Dispose();
                 }
             } catch ( Exception ex ) {
                 // Every failure, including a launch failure, is rethrown as one exception that
