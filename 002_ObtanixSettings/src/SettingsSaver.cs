@@ -63,6 +63,15 @@ namespace Obtanix.Settings
         public void Abort()
         {
             _updateGroup.Clear();
+            // The value handlers are dropped too, so a later refresh of a parameter saves nothing.
+            foreach (IUpdateValue parameter in _parameters.Cast<IUpdateValue>().Concat(_arrayParameters.Cast<IUpdateValue>())
+                .Concat(_structureParameters.Cast<IUpdateValue>()).Concat(_logicManagerParameters.Cast<IUpdateValue>()))
+            {
+                parameter.ValueUpdated -= BasicOrArrayParameterUpdated;
+                parameter.ValueUpdated -= StructureParameterUpdated;
+                parameter.ValueUpdated -= LogicManagerValueUpdated;
+            }
+
             foreach (ReadLookupTableOperation operation in _lookupTableOperations)
             {
                 operation.Abort();
