@@ -128,6 +128,43 @@ namespace Tests
             Assert.False(await client.InitializeAsync().WaitAsync(Wait));
         }
 
+        /// <summary>
+        /// Runs each posted reply at once and keeps what it throws, as a UI thread would show it.
+        /// </summary>
+        private class RecordingContext : SynchronizationContext
+        {
+            public readonly List<Exception> Errors = new List<Exception>();
+            public readonly SemaphoreSlim Posted = new SemaphoreSlim(0);
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception error)
+                {
+                    Errors.Add(error);
+                }
+
+                Posted.Release();
+            }
+        }
+
+        [Fact]
+        public async Task AMessageWithNoRequestPendingIsDroppedOnTheClientsContext()
+        {
+            using ServiceToolApiService service = StartService("ApiTestUnasked");
+            var context = new RecordingContext();
+            using ServiceToolApiClient client = ServiceToolApiClient.Create(Process.GetCurrentProcess(), "ApiTestUnasked", Environment.ProcessId, 5000, context, null);
+            Assert.True(await client.InitializeAsync().WaitAsync(Wait));
+
+            service.Reply(new ShowServiceTool(null));
+
+            Assert.True(await context.Posted.WaitAsync(Wait) && await context.Posted.WaitAsync(Wait));
+            Assert.Empty(context.Errors);
+        }
+
         [Fact]
         public async Task CreateClientExistingAsyncFreesThePipeOfAToolItDoesNotReturn()
         {

@@ -280,13 +280,14 @@ namespace Obtanix.ServiceToolApi {
                             Trace.WriteLine( "Received command: " + command );
 
                             // With a context, the reply is processed on that context's thread, and
-                            // so is requestFinished; without one, both run on this pipe thread.
+                            // so is requestFinished; without one, both run on this pipe thread. A
+                            // message that finds no request pending is dropped.
                             if ( _synchronizationContext != null ) {
                                 _synchronizationContext.Post( delegate {
-                                    _currentRequest.ProcessResponse( command );
+                                    _currentRequest?.ProcessResponse( command );
                                 }, null );
                             } else
-                                _currentRequest.ProcessResponse( command );
+                                _currentRequest?.ProcessResponse( command );
                         } catch ( Exception ex ) {
                             // A bad line is logged and skipped so one malformed reply does not
                             // drop the connection.

@@ -72,6 +72,8 @@ namespace Obtanix.ServiceToolApi {
                     // create new pipe for new ServiceToolApiClients to connect to; byte mode, since
                     // each command is one JSON line
                     _serverStream = nextStream ?? CreateServerStream();
+                    // Dispose may have run since the loop's check; then this stream is torn down too.
+                    if ( _serviceThread == null ) break;
                     await _serverStream.WaitForConnectionAsync();
                     _streamReader = new StreamReader( _serverStream, Encoding.UTF8 );
                     _streamWriter = new StreamWriter( _serverStream, Encoding.UTF8 );
