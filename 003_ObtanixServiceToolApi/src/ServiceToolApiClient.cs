@@ -145,10 +145,10 @@ namespace Obtanix.ServiceToolApi {
         }
 
         public async Task ReadSettingsAsync() {
-            ReadSettings loadSettingsCommand = new ReadSettings( CommandFinished );
+            ReadSettings readSettingsCommand = new ReadSettings( CommandFinished );
 
-            _currentRequest = loadSettingsCommand;
-            await SendCommand( loadSettingsCommand );
+            _currentRequest = readSettingsCommand;
+            await SendCommand( readSettingsCommand );
         }
 
         public async Task LoadSettingsAsync() {
